@@ -34,15 +34,15 @@ namespace Torvinix
         [System.Runtime.InteropServices.DllImport("UFExtractor.dll")]
         public static extern int UFE_Extract(nint hExtractor, byte[] pImage, int nWidth, int nHeight, int nResolution, byte[] Template, out int TemplateSize, out int nEnrollQuality);
         [System.Runtime.InteropServices.DllImport("UFExtractor.dll")]
-        public static extern int UFE_SetEncryptionKey(nint hScanner, byte[] pKey);
+        public static extern int UFE_SetEncryptionKey(nint hExtractor, byte[] pKey);
         /// <summary>
         /// pnTemplateOutputSize is in/out: it goes in as the capacity of pTemplateOutput and comes
         /// back as the number of bytes written.
         /// </summary>
         [System.Runtime.InteropServices.DllImport("UFExtractor.dll")]
-        public static extern int UFE_EncryptTemplate(nint hScanner, byte[] pTemplateInput, int nTemplateInputSize, byte[] pTemplateOutput, ref int pnTemplateOutputSize);
+        public static extern int UFE_EncryptTemplate(nint hExtractor, byte[] pTemplateInput, int nTemplateInputSize, byte[] pTemplateOutput, ref int pnTemplateOutputSize);
         [System.Runtime.InteropServices.DllImport("UFExtractor.dll")]
-        public static extern int UFE_DecryptTemplate(nint hScanner, byte[] pTemplateInput, int nTemplateInputSize, byte[] pTemplateOutput, ref int pnTemplateOutputSize);
+        public static extern int UFE_DecryptTemplate(nint hExtractor, byte[] pTemplateInput, int nTemplateInputSize, byte[] pTemplateOutput, ref int pnTemplateOutputSize);
         /// <summary>
         /// The file name is a byte array, so the marshaler does no string conversion; the caller
         /// must choose the encoding and add any terminator the engine needs. pImage must already be
@@ -53,11 +53,11 @@ namespace Torvinix
         [System.Runtime.InteropServices.DllImport("UFExtractor.dll")]
         public static extern int UFE_LoadImageFromBMPBuffer(byte[] pBMPBuffer, int nBMPBufferSize, byte[] pImage, out int nWidth, out int nHeight);
         [System.Runtime.InteropServices.DllImport("UFExtractor.dll")]
-        public static extern int UFE_SetTemplateType(nint hScanner, int nTemplateType);
+        public static extern int UFE_SetTemplateType(nint hExtractor, int nTemplateType);
         [System.Runtime.InteropServices.DllImport("UFExtractor.dll")]
-        public static extern int UFE_GetTemplateType(nint hScanner, nint pTemplateType);
+        public static extern int UFE_GetTemplateType(nint hExtractor, nint pTemplateType);
         [System.Runtime.InteropServices.DllImport("UFExtractor.dll")]
-        public static extern int UFE_GetFeatureNumber(nint hScanner, byte[] Template, int TemplateSize, out int nFeatureNumber);
+        public static extern int UFE_GetFeatureNumber(nint hExtractor, byte[] Template, int TemplateSize, out int nFeatureNumber);
         /// <summary>
         /// szErrorString is a raw pointer, so the caller owns and sizes the buffer the text is
         /// written into.
@@ -123,21 +123,21 @@ namespace Torvinix
         [System.Runtime.InteropServices.DllImport("x64\\UFExtractor.dll")]
         public static extern int UFE_Extract(nint hExtractor, byte[] pImage, int nWidth, int nHeight, int nResolution, byte[] Template, out int TemplateSize, out int nEnrollQuality);
         [System.Runtime.InteropServices.DllImport("x64\\UFExtractor.dll")]
-        public static extern int UFE_SetEncryptionKey(nint hScanner, byte[] pKey);
+        public static extern int UFE_SetEncryptionKey(nint hExtractor, byte[] pKey);
         [System.Runtime.InteropServices.DllImport("x64\\UFExtractor.dll")]
-        public static extern int UFE_EncryptTemplate(nint hScanner, byte[] pTemplateInput, int nTemplateInputSize, byte[] pTemplateOutput, ref int pnTemplateOutputSize);
+        public static extern int UFE_EncryptTemplate(nint hExtractor, byte[] pTemplateInput, int nTemplateInputSize, byte[] pTemplateOutput, ref int pnTemplateOutputSize);
         [System.Runtime.InteropServices.DllImport("x64\\UFExtractor.dll")]
-        public static extern int UFE_DecryptTemplate(nint hScanner, byte[] pTemplateInput, int nTemplateInputSize, byte[] pTemplateOutput, ref int pnTemplateOutputSize);
+        public static extern int UFE_DecryptTemplate(nint hExtractor, byte[] pTemplateInput, int nTemplateInputSize, byte[] pTemplateOutput, ref int pnTemplateOutputSize);
         [System.Runtime.InteropServices.DllImport("x64\\UFExtractor.dll")]
         public static extern int UFE_LoadImageFromBMPFile(byte[] szBMPFileName, byte[] pImage, out int nWidth, out int nHeight);
         [System.Runtime.InteropServices.DllImport("x64\\UFExtractor.dll")]
         public static extern int UFE_LoadImageFromBMPBuffer(byte[] pBMPBuffer, int nBMPBufferSize, byte[] pImage, out int nWidth, out int nHeight);
         [System.Runtime.InteropServices.DllImport("x64\\UFExtractor.dll")]
-        public static extern int UFE_SetTemplateType(nint hScanner, int nTemplateType);
+        public static extern int UFE_SetTemplateType(nint hExtractor, int nTemplateType);
         [System.Runtime.InteropServices.DllImport("x64\\UFExtractor.dll")]
-        public static extern int UFE_GetTemplateType(nint hScanner, nint pTemplateType);
+        public static extern int UFE_GetTemplateType(nint hExtractor, nint pTemplateType);
         [System.Runtime.InteropServices.DllImport("x64\\UFExtractor.dll")]
-        public static extern int UFE_GetFeatureNumber(nint hScanner, byte[] Template, int TemplateSize, out int nFeatureNumber);
+        public static extern int UFE_GetFeatureNumber(nint hExtractor, byte[] Template, int TemplateSize, out int nFeatureNumber);
         [System.Runtime.InteropServices.DllImport("x64\\UFExtractor.dll")]
         public static extern int UFE_GetErrorString(UFE_STATUS res,nint szErrorString);
         [System.Runtime.InteropServices.DllImport("x64\\UFExtractor.dll")]

@@ -120,19 +120,19 @@ int UFE_SetParameter(void *hExtractor, int nParam, int *nValue)
     return UFE_OK;
 }
 
-int UFE_SetTemplateType(void *hScanner, int nTemplateType)
+int UFE_SetTemplateType(void *hExtractor, int nTemplateType)
 {
-    if (!hScanner || nTemplateType < 2001 || nTemplateType > 2003)
+    if (!hExtractor || nTemplateType < 2001 || nTemplateType > 2003)
         return UFE_ERR_INVALID_PARAMETERS;
-    ((Extractor *)hScanner)->template_type = nTemplateType;
+    ((Extractor *)hExtractor)->template_type = nTemplateType;
     return UFE_OK;
 }
 
-int UFE_GetTemplateType(void *hScanner, int *pTemplateType)
+int UFE_GetTemplateType(void *hExtractor, int *pTemplateType)
 {
-    if (!hScanner || !pTemplateType)
+    if (!hExtractor || !pTemplateType)
         return UFE_ERR_INVALID_PARAMETERS;
-    *pTemplateType = ((Extractor *)hScanner)->template_type;
+    *pTemplateType = ((Extractor *)hExtractor)->template_type;
     return UFE_OK;
 }
 
@@ -198,19 +198,19 @@ int UFE_Extract(void *hExtractor, const unsigned char *pImage, int nWidth, int n
     return UFE_OK;
 }
 
-int UFE_GetFeatureNumber(void *hScanner, const unsigned char *Template, int TemplateSize, int *nFeatureNumber)
+int UFE_GetFeatureNumber(void *hExtractor, const unsigned char *Template, int TemplateSize, int *nFeatureNumber)
 {
-    if (!hScanner || !Template || TemplateSize < HEADER_SIZE || memcmp(Template, TAG, sizeof TAG))
+    if (!hExtractor || !Template || TemplateSize < HEADER_SIZE || memcmp(Template, TAG, sizeof TAG))
         return UFE_ERR_INVALID_PARAMETERS;
     *nFeatureNumber = (int)get(Template + 6, 2, 0);
     return UFE_OK;
 }
 
-int UFE_SetEncryptionKey(void *hScanner, const unsigned char *pKey)
+int UFE_SetEncryptionKey(void *hExtractor, const unsigned char *pKey)
 {
-    if (!hScanner || !pKey)
+    if (!hExtractor || !pKey)
         return UFE_ERR_INVALID_PARAMETERS;
-    memcpy(((Extractor *)hScanner)->key, pKey, KEY_SIZE);
+    memcpy(((Extractor *)hExtractor)->key, pKey, KEY_SIZE);
     return UFE_OK;
 }
 
@@ -226,16 +226,16 @@ static int transform(void *h, const unsigned char *in, int size, unsigned char *
     return UFE_OK;
 }
 
-int UFE_EncryptTemplate(void *hScanner, const unsigned char *pTemplateInput, int nTemplateInputSize,
+int UFE_EncryptTemplate(void *hExtractor, const unsigned char *pTemplateInput, int nTemplateInputSize,
                         unsigned char *pTemplateOutput, int *pnTemplateOutputSize)
 {
-    return transform(hScanner, pTemplateInput, nTemplateInputSize, pTemplateOutput, pnTemplateOutputSize);
+    return transform(hExtractor, pTemplateInput, nTemplateInputSize, pTemplateOutput, pnTemplateOutputSize);
 }
 
-int UFE_DecryptTemplate(void *hScanner, const unsigned char *pTemplateInput, int nTemplateInputSize,
+int UFE_DecryptTemplate(void *hExtractor, const unsigned char *pTemplateInput, int nTemplateInputSize,
                         unsigned char *pTemplateOutput, int *pnTemplateOutputSize)
 {
-    return transform(hScanner, pTemplateInput, nTemplateInputSize, pTemplateOutput, pnTemplateOutputSize);
+    return transform(hExtractor, pTemplateInput, nTemplateInputSize, pTemplateOutput, pnTemplateOutputSize);
 }
 
 int UFE_EncryptImage(void *hExtractor, const unsigned char *imageInput, int imageInputSize,
